@@ -55,7 +55,7 @@ namespace Com.Galtetia {
 	      this.MinimizeBox = false;
 	      this.StartPosition = FormStartPosition.CenterScreen;
 
-	      Label l = new Label();
+	      System.Windows.Forms.Label l = new System.Windows.Forms.Label();
 	      l.Text = "Find:";
 	      l.SetBounds( 10, 10, 40, 20 );
 	      this.Controls.Add( l );

@@ -374,7 +374,7 @@ namespace Com.Galtetia
 			this.MinimizeBox = false;
 			this.StartPosition = FormStartPosition.CenterScreen;
 
-			Label l = new Label();
+			System.Windows.Forms.Label l = new System.Windows.Forms.Label();
 			l.Text = "COM Port:";
 			l.SetBounds( 10, 10, 90, 20 );
 			this.Controls.Add( l );

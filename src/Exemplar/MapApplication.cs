@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-using Exemplar.Com.Galtetia;
+using Com.Galtetia;
 
 namespace Exemplar
 {
