@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Exemplar;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class WindowTests
+{
+	// The window reads ../images and ../data from the folder of its .exe, which builds into bin/.
+	public static string StartInBin()
+	{
+		string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../bin"));
+		Directory.SetCurrentDirectory(bin);
+		return bin;
+	}
+
+	public static string WriteFem(string text)
+	{
+		string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fem");
+		File.WriteAllText(file, text);
+		return file;
+	}
+
+	static string Setting(string file, string key)
+	{
+		return Regex.Match(File.ReadAllText(file), "\r\n  " + key + ":(.+);\r\n").Groups[1].Value;
+	}
+
+	class Window : MapApplication
+	{
+		public Window(string file) : base(file) { }
+		public void Key(Keys key) { OnKeyDown(new KeyEventArgs(key)); }
+		public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 0, 0, delta)); }
+		public void ClickMenu(string menu, string item)
+		{
+			foreach (MenuItem m in Menu.MenuItems)
+				if (m.Text == menu)
+					foreach (MenuItem i in m.MenuItems)
+						if (i.Text == item) i.PerformClick();
+		}
+	}
+
+	[Fact]
+	public void SettingsFileIsAppliedAndWrittenBackOnDispose()
+	{
+		StartInBin();
+		string fem = WriteFem("camera-this\r\n{\r\n  zoom:204800;\r\n  location:2.5,48.5;\r\n  grid:True;\r\n  crosshairs:False;\r\n}\r\n");
+
+		new MapApplication(fem).Dispose();
+
+		Assert.Equal("102400", Setting(fem, "zoom"));
+		Assert.Equal("2.5,48.5", Setting(fem, "location"));
+		Assert.Equal("True", Setting(fem, "grid"));
+		Assert.Equal("False", Setting(fem, "crosshairs"));
+		Assert.Equal("True", Setting(fem, "smoothingmode"));
+	}
+
+	[Fact]
+	public void MenuKeysAndWheelChangeWhatIsSaved()
+	{
+		StartInBin();
+		string fem = WriteFem("camera-this\r\n{\r\n  zoom:100;\r\n}\r\n");
+		Window window = new Window(fem);
+		Func<double> zoom = () => { window.ClickMenu("&File", "&Save"); return double.Parse(Setting(fem, "zoom")); };
+
+		window.ClickMenu("&Options", "Show &Grid");
+		window.Key(Keys.PageDown);
+		Assert.Equal(110, zoom(), 6);
+		window.Key(Keys.PageUp);
+		Assert.Equal(100, zoom(), 6);
+		window.Wheel(120);
+		Assert.Equal(200, zoom(), 6);
+		window.Wheel(-120);
+		Assert.Equal(100, zoom(), 6);
+		window.Dispose();
+
+		Assert.Equal("True", Setting(fem, "grid"));
+	}
+}
