@@ -71,9 +71,9 @@ namespace Com.Galtetia {
 			}
 
 			try {
-				// On Windows the separator is a backslash, which escapes the following dot, so the
-				// greedy pattern splits at the last dot. "maps\city.png" gives "maps\city.txt".
-				Regex re = new Regex( "^(.+)" + slash + ".(.+?)$" );
+				// The greedy pattern splits at the last dot, on every platform. "maps/city.png" gives
+				// "maps/city.txt".
+				Regex re = new Regex( "^(.+)\\.(.+?)$" );
 				Match m = re.Match( filename );
 				
 				log.Debug( "Looking for image info file that goes with [" + filename + "]" );

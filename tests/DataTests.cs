@@ -78,6 +78,22 @@ public class DataTests
 	}
 
 	[Fact]
+	public void BackgroundPictureTakesItsNameAndCornersFromItsTxt()
+	{
+		WindowTests.StartInBin();
+		BgImage image = new BgImage("../data/image/uk.jpg");
+		Bitmap bitmap = new Bitmap(200, 200);
+		using (Graphics g = Graphics.FromImage(bitmap)) image.Paint(this, g, 200, 200, -4.5, 55, 10);
+
+		Assert.Equal("British Isles", image.Name);
+		// lon -11..2 and lat 61..49 fall on x 35..165 and y 40..160
+		Assert.Equal(0, bitmap.GetPixel(32, 37).A);
+		Assert.Equal(255, bitmap.GetPixel(38, 43).A);
+		Assert.Equal(255, bitmap.GetPixel(162, 157).A);
+		Assert.Equal(0, bitmap.GetPixel(168, 163).A);
+	}
+
+	[Fact]
 	public void FindMatchesSubstringsInAnyCaseOneAfterAnother()
 	{
 		LocationIndex index = new LocationIndex();
