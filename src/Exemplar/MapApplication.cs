@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Drawing.Printing;
 using System.IO;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
@@ -677,7 +678,31 @@ namespace Exemplar
 		
 		private void Print()
 		{
-			statePanel.Text = "Printing... (Not yet implemented)";
+			statePanel.Text = "Printing...";
+
+			// The default printer is used. Without one, Print throws and only a warning is logged.
+			try
+			{
+				PrintDocument printDocument = new PrintDocument();
+				printDocument.PrintPage += new PrintPageEventHandler(HandlePrintPage);
+				printDocument.Print();
+			}
+			catch (Exception e)
+			{
+				log.Warning("Failed to print:" + e.Message);
+			}
+		}
+
+		/// <summary>
+		/// The map is printed as it stands on screen, from the back buffer that HandlePaint draws,
+		/// scaled to fit inside the page margins with its shape kept. It always fits one page.
+		/// </summary>
+		private void HandlePrintPage(object sender, PrintPageEventArgs e)
+		{
+			Rectangle margins = e.MarginBounds;
+			double scale = Math.Min((double)margins.Width / backBuffer.Width, (double)margins.Height / backBuffer.Height);
+			e.Graphics.DrawImage(backBuffer, margins.X, margins.Y, (int)(backBuffer.Width*scale), (int)(backBuffer.Height*scale));
+			e.HasMorePages = false;
 		}
 
 
