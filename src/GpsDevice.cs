@@ -34,8 +34,9 @@ namespace Com.Galtetia
 		private int width = 300;
 		private int height = 200;
 		/// <summary>
-		/// serialDelay is in seconds (10 ms poll). timeSinceLastFix is reset to 0 on each fix and
-		/// to 9999 on disconnect, so IsStale is true until a fix arrives.
+		/// serialDelay is in seconds (10 ms poll). timeSinceLastFix grows by it on each poll while
+		/// no data arrives, is reset to 0 on each fix and to 9999 on disconnect, so IsStale is true
+		/// until a fix arrives and again once fixes stop for longer than timeout.
 		/// </summary>
 		private double serialDelay = 0.01;
 		private double timeSinceLastFix = 9999;
@@ -193,6 +194,7 @@ namespace Com.Galtetia
 						// the read finishes.
 						while( ( ! r.IsCompleted ) && connected ) {
 							Thread.Sleep( (int)( serialDelay * 1000 ) );
+							timeSinceLastFix += serialDelay;
 						}
 
 						int len = fs.EndRead( r );

@@ -35,6 +35,10 @@ public class GpsTests
 			Send(fifo, "$GPGGA,123520,4807.038,S,01131.000,W,1,08,0.9,545.4,M,46.9,M,,*47", gps, -48.1173);
 			Assert.Equal(-48.1173, gps.LastLocation.y, 4);
 			Assert.Equal(-11.5167, gps.LastLocation.x, 4);
+
+			// with no more sentences the fix goes stale after ten seconds
+			for (int i = 0; i < 300 && !gps.IsStale(); i++) Thread.Sleep(50);
+			Assert.True(gps.IsStale());
 		}
 		finally
 		{
