@@ -34,6 +34,7 @@ public class WindowTests
 		public Window(string file) : base(file) { }
 		public void Key(Keys key) { OnKeyDown(new KeyEventArgs(key)); }
 		public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 0, 0, delta)); }
+		public void Press(int x, int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
 		public void ClickMenu(string menu, string item)
 		{
 			foreach (MenuItem m in Menu.MenuItems)
@@ -59,10 +60,10 @@ public class WindowTests
 	}
 
 	[Fact]
-	public void MenuKeysAndWheelChangeWhatIsSaved()
+	public void MenuKeysWheelAndClickChangeWhatIsSaved()
 	{
 		StartInBin();
-		string fem = WriteFem("camera-this\r\n{\r\n  zoom:100;\r\n}\r\n");
+		string fem = WriteFem("camera-this\r\n{\r\n  zoom:100;\r\n  location:10,20;\r\n}\r\n");
 		Window window = new Window(fem);
 		Func<double> zoom = () => { window.ClickMenu("&File", "&Save"); return double.Parse(Setting(fem, "zoom")); };
 
@@ -75,8 +76,11 @@ public class WindowTests
 		Assert.Equal(200, zoom(), 6);
 		window.Wheel(-120);
 		Assert.Equal(100, zoom(), 6);
+		// a click 100 pixels right of the centre moves it one degree east at zoom 100
+		window.Press(window.Size.Width / 2 + 100, 10);
 		window.Dispose();
 
 		Assert.Equal("True", Setting(fem, "grid"));
+		Assert.StartsWith("11,", Setting(fem, "location"));
 	}
 }
