@@ -1,5 +1,7 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Exemplar;
@@ -35,12 +37,22 @@ public class WindowTests
 		public void Key(Keys key) { OnKeyDown(new KeyEventArgs(key)); }
 		public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 0, 0, delta)); }
 		public void Press(int x, int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
-		public void ClickMenu(string menu, string item)
+		public void ClickMenu(params string[] path)
 		{
-			foreach (MenuItem m in Menu.MenuItems)
-				if (m.Text == menu)
-					foreach (MenuItem i in m.MenuItems)
-						if (i.Text == item) i.PerformClick();
+			Menu menu = Menu;
+			foreach (string text in path) menu = menu.MenuItems.Cast<MenuItem>().First(m => m.Text == text);
+			((MenuItem)menu).PerformClick();
+		}
+		// paints the window above its status bar onto a bitmap that already holds the fill colour
+		public Bitmap PaintOver(Color fill)
+		{
+			Bitmap bitmap = new Bitmap(ClientSize.Width, ClientSize.Height - Controls.OfType<StatusBar>().Single().Height);
+			using (Graphics g = Graphics.FromImage(bitmap))
+			{
+				g.Clear(fill);
+				OnPaint(new PaintEventArgs(g, new Rectangle(Point.Empty, bitmap.Size)));
+			}
+			return bitmap;
 		}
 	}
 
@@ -82,5 +94,24 @@ public class WindowTests
 
 		Assert.Equal("True", Setting(fem, "grid"));
 		Assert.StartsWith("11,", Setting(fem, "location"));
+	}
+
+	[Fact]
+	public void HiddenBackgroundPictureLeavesNothingOnScreen()
+	{
+		StartInBin();
+		Color picture = new Bitmap("../data/image/uk.jpg").GetPixel(0, 0);
+		Window window = new Window(WriteFem(""));
+		try
+		{
+			Assert.True(DataTests.Count(window.PaintOver(Color.Magenta), picture) > 0);
+
+			window.ClickMenu("&Maps", "&Background Maps", "British Isles");
+			Bitmap shown = window.PaintOver(Color.Magenta);
+
+			Assert.Equal(0, DataTests.Count(shown, Color.Magenta));
+			Assert.Equal(0, DataTests.Count(shown, picture));
+		}
+		finally { window.Dispose(); }
 	}
 }

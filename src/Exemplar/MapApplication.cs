@@ -649,6 +649,7 @@ namespace Exemplar
 				Directory.SetCurrentDirectory(oldDir);
 
 				ReadConfig(fd.FileName);
+				UpdateView();
 			}
 		}
 
@@ -1319,6 +1320,7 @@ namespace Exemplar
 			{
 				backBuffer = new Bitmap(ClientSize.Width,ClientSize.Height);
 				g = Graphics.FromImage(backBuffer);
+				g.Clear(BackColor);
 
 				if ((bool)((Com.Galtetia.Control)controls["smoothingmode"]).Boolean) g.SmoothingMode = SmoothingMode.AntiAlias;
 				else g.SmoothingMode = SmoothingMode.None;
