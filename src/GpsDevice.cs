@@ -116,7 +116,7 @@ namespace Com.Galtetia
 
 		/// <summary>
 		/// The text box is the only store of the port name. An edit takes effect on the next
-		/// Connect.
+		/// Connect, which the dialog's OK makes.
 		/// </summary>
 		private string PortName {
 			get {
@@ -397,10 +397,12 @@ namespace Com.Galtetia
 		}
 
 		/// <summary>
-		/// Hiding keeps the form for reuse. Closing the dialog does not reconnect.
+		/// Hiding keeps the form for reuse. OK reconnects on the port typed in the text box.
 		/// </summary>
 		private void ButtonClick( object sender, EventArgs e ) {
 			this.Hide();
+			Disconnect();
+			Connect();
 		}
 
 		// Tidy up when exiting
