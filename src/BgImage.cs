@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -86,13 +87,13 @@ namespace Com.Galtetia {
 					if ( ! File.Exists( infoFilename ) ) {
 						log.Warning( "File does not exist [" + infoFilename + "]" );
 					}
-					else {
-						StreamReader infoFileReader = File.OpenText( infoFilename);
+					else using( StreamReader infoFileReader = File.OpenText( infoFilename ) ) {
 
 						log.Debug( "Image coords info opened successfully.  Reading [" + infoFilename + "]" );
 
-						// Lines without '=' are skipped, and keys are matched ignoring case. A
-						// number that does not parse jumps to the catch below, and values read
+						// Lines without '=' are skipped, and keys are matched ignoring case. Numbers
+						// are read with a dot whatever the locale. A number that does not parse
+						// jumps to the catch below, the file is closed on the way, and values read
 						// before it are kept.
 						Regex entryLineRe = new Regex( "^(.+)=(.+)$" );
 						string line = infoFileReader.ReadLine();
@@ -110,22 +111,22 @@ namespace Com.Galtetia {
 
 								if( bgName.ToLower() == "lat1" ) {
 									log.Debug( "lat1=" + bgValue );
-									y1 = double.Parse( bgValue );
+									y1 = double.Parse( bgValue, CultureInfo.InvariantCulture );
 								}
 
 								if( bgName.ToLower() == "lon1" ) {
 									log.Debug( "lon1=" + bgValue );
-									x1 = double.Parse( bgValue );
+									x1 = double.Parse( bgValue, CultureInfo.InvariantCulture );
 								}
 
 								if( bgName.ToLower() == "lat2" ) {
 									log.Debug( "lat2=" + bgValue );
-									y2 = double.Parse( bgValue );
+									y2 = double.Parse( bgValue, CultureInfo.InvariantCulture );
 								}
 
 								if( bgName.ToLower() == "lon2" ) {
 									log.Debug( "lon2=" + bgValue );
-									x2 = double.Parse( bgValue );
+									x2 = double.Parse( bgValue, CultureInfo.InvariantCulture );
 								}
 
 								if( bgName.ToLower() == "name" ) {
@@ -159,7 +160,8 @@ namespace Com.Galtetia {
 
 			log.Debug( "Painting bg image visiblity[" + visible + "] :" + filename + "with width="+width+" height=" + height
 				+ " x=" +mapX + " y=" +mapY + " zoom=" + zoom );
-			if( visible ) {
+			// A picture that failed to load draws nothing.
+			if( visible && image != null ) {
 				// The map centre sits mid-window, scaled by zoom pixels per degree. With width
 				// 800, mapX 0 and zoom 2, lon -180 gives -360+400 = 40.
 				int xx1 = (int)( (x1-mapX)*zoom + width/2 ) ;
@@ -172,7 +174,6 @@ namespace Com.Galtetia {
 				log.Debug( "Painting bg image: xx1=" + xx1
 					+ " yy1=" + yy1 + " xx2=" + xx2 + " yy2=" + yy2 );
 
-				// Assumes the picture loaded; image stays null when FromFile failed.
 				g.DrawImage( image, new Rectangle( xx1, yy1, xx2-xx1, yy2-yy1 ) );
 			}
 		}

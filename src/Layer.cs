@@ -3,6 +3,7 @@ namespace Com.Galtetia
 	using System;
 	using System.Drawing;
 	using System.Collections;
+	using System.Globalization;
 	using System.IO;
 	using System.Windows.Forms;
 	using System.Text.RegularExpressions;
@@ -68,11 +69,12 @@ namespace Com.Galtetia
 		public void Load(String filename)
 		{
             log.Debug("Loading layer "+filename);
+            StreamReader myData = null;
             
             try
             {
 				log.Debug("File opening: ["+filename+"]");
-				StreamReader myData = File.OpenText(filename);
+				myData = File.OpenText(filename);
 				log.Debug("File opened successfully.  Reading...");
 				
 				String s = myData.ReadLine();
@@ -202,15 +204,15 @@ namespace Com.Galtetia
 									Match m2 = labCoordPattern.Match(s);
 									if(m2.Success)
 									{
-										// Columns 2 and 3 are read as latitude and longitude;
-										// column 1 is only tested for -1, and column 2 is never
-										// read.
+										// Columns 2 and 3 are read as latitude and longitude, with a
+										// dot whatever the locale; column 1 is only tested for -1,
+										// and column 2 is never read.
 										int id = int.Parse(""+m2.Groups[1]);
-										Double lat = Double.Parse(""+m2.Groups[3]);
-										Double lon = Double.Parse(""+m2.Groups[4]);
-										// The point is added before the -1 test, so the terminator
-										// row is stored as a location as well.
-										locationList.Add(new Location(lat,lon));
+										Double lat = Double.Parse(""+m2.Groups[3], CultureInfo.InvariantCulture);
+										Double lon = Double.Parse(""+m2.Groups[4], CultureInfo.InvariantCulture);
+										// The terminator row is not a point.
+										if(id != -1)
+											locationList.Add(new Location(lat,lon));
 
 										// A -1 id ends the section; any other id skips the next
 										// line before the loop reads again, so every other line is
@@ -268,7 +270,8 @@ namespace Com.Galtetia
 							case ARC:
 								{
 									Match m2 = arcCoordPattern.Match(s);
-									if(m2.Success)
+									// The terminator row is as wide as an arc header, and ends the section.
+									if(m2.Success && ! coordEndPattern.Match(s).Success)
 									{
 										Arc arc = new Arc();
 										arc.coverageNum = int.Parse(""+m2.Groups[1]);
@@ -300,16 +303,16 @@ namespace Com.Galtetia
 											// numberOfCoordinates.
 											if(m3.Success)
 											{
-												double lat = Double.Parse(""+m3.Groups[1]);
-												double lon = Double.Parse(""+m3.Groups[2]);
+												double lat = Double.Parse(""+m3.Groups[1], CultureInfo.InvariantCulture);
+												double lon = Double.Parse(""+m3.Groups[2], CultureInfo.InvariantCulture);
 												arc.Add(new Location(lat,lon));
 											}
 											else if(m4.Success)
 											{
-												double lat1 = Double.Parse(""+m4.Groups[1]);
-												double lon1 = Double.Parse(""+m4.Groups[2]);
-												double lat2 = Double.Parse(""+m4.Groups[3]);
-												double lon2 = Double.Parse(""+m4.Groups[4]);
+												double lat1 = Double.Parse(""+m4.Groups[1], CultureInfo.InvariantCulture);
+												double lon1 = Double.Parse(""+m4.Groups[2], CultureInfo.InvariantCulture);
+												double lat2 = Double.Parse(""+m4.Groups[3], CultureInfo.InvariantCulture);
+												double lon2 = Double.Parse(""+m4.Groups[4], CultureInfo.InvariantCulture);
 												arc.Add(new Location(lat1,lon1));
 												arc.Add(new Location(lat2,lon2));
 											}
@@ -414,8 +417,8 @@ namespace Com.Galtetia
 											Match m5 = tx7Pattern4.Match(s);
 											if(m5.Success)
 											{
-												c1 = Double.Parse(""+m5.Groups[1]);
-												c2 = Double.Parse(""+m5.Groups[2]);
+												c1 = Double.Parse(""+m5.Groups[1], CultureInfo.InvariantCulture);
+												c2 = Double.Parse(""+m5.Groups[2], CultureInfo.InvariantCulture);
 												Location loc = new Location(c1,c2);
 												if(i == 0)
 												{
@@ -441,8 +444,8 @@ namespace Com.Galtetia
 											Match m5 = tx7Pattern4.Match(s);
 											if(m5.Success)
 											{
-												c1 = Double.Parse(""+m5.Groups[1]);
-												c2 = Double.Parse(""+m5.Groups[2]);
+												c1 = Double.Parse(""+m5.Groups[1], CultureInfo.InvariantCulture);
+												c2 = Double.Parse(""+m5.Groups[2], CultureInfo.InvariantCulture);
 												label.arrowVertices.Add(new Location(c1,c2));
 											}
 											else
@@ -491,8 +494,6 @@ namespace Com.Galtetia
 					Application.DoEvents();	// keep things responsive
 				} // eof while
             
-                // The reader is only closed on success; if a parse throws, it stays open until it
-                // is collected.
                 myData.Close();
             } // end try
             catch(FileNotFoundException e)
@@ -504,6 +505,8 @@ namespace Com.Galtetia
             }
             finally
             {
+                // A parse error also closes the file on its way out.
+                if(myData != null) myData.Close();
             }
         }
 

@@ -3,6 +3,7 @@ namespace Com.Galtetia
 	using System;
 	using System.Drawing;
 	using System.Collections;
+	using System.Globalization;
 	using System.IO;
 	using System.Text.RegularExpressions;
 	using System.Windows.Forms;
@@ -116,9 +117,10 @@ namespace Com.Galtetia
 					double lon = 0;
 					double val = 3;
 					String id = "";
-					// Regex.Replace does not rescan replaced text, so ",,," becomes ",-,," and one
-					// empty field in a run stays empty.
-					s = (new Regex(pattern:",,")).Replace(s, replacement:",-,");
+					// Every empty field that a comma follows, at the start of the row or in a run
+					// such as ",,,", becomes "-". A trailing empty field needs none: its match
+					// still falls on an even index.
+					s = (new Regex(pattern:"(?<=^|,)(?=,)")).Replace(s, replacement:"-");
 					s = (new Regex(pattern:"\"")).Replace(s, replacement:"");
 
 					MatchCollection fields = fieldsPattern.Matches(s);
@@ -175,7 +177,7 @@ namespace Com.Galtetia
 						{
 							try
 							{
-								lat = double.Parse(fieldValue);
+								lat = double.Parse(fieldValue, CultureInfo.InvariantCulture);
 							}
 							catch
 							{
@@ -190,7 +192,7 @@ namespace Com.Galtetia
 						{
 							try
 							{
-								lon = double.Parse(fieldValue);
+								lon = double.Parse(fieldValue, CultureInfo.InvariantCulture);
 							}
 							catch
 							{
@@ -204,7 +206,7 @@ namespace Com.Galtetia
 						{
 							try
 							{
-								val = double.Parse(fieldValue);
+								val = double.Parse(fieldValue, CultureInfo.InvariantCulture);
 							}
 							catch
 							{
@@ -317,11 +319,14 @@ namespace Com.Galtetia
 						// Each row moves down by 15 pixels (fontSize 10 × 1.5); the first -5 step
 						// makes the first key row sit 10 pixels below the title.
 						yy += (int)(fontSize*1.5);
+						textColor.Dispose();
 						textColor = new SolidBrush((Color)catColorHash[key]);
 						g.DrawString(key, font, textColor, new RectangleF(xx, yy, 200, 20));
 					}
+		 			textColor.Dispose();
 		 			yy += (int)(fontSize*1.5);
 	 			} // eofn if we have labels
+	 			backgroundColor.Dispose();
 	 			log.Debug("painted :"+i);
  				// The returned y is where the next overlay's key should start, so keys stack down
  				// the form.

@@ -310,6 +310,7 @@ layerHash.Add("vgpoly.e00", "Vegetation (polygons)");
 	  // itself is off screen.
 	  g.DrawString(name, font, brush, x+pointSize, y+pointSize);
 	}
+	brush.Dispose();
       } else if( zoom<fogZoom && zoom>noDrawZoom ) {
 	Pen pen = new Pen(thisColor);
 	int x = (int)(((this.x-mapX)*zoom) + width/2);
@@ -317,6 +318,7 @@ layerHash.Add("vgpoly.e00", "Vegetation (polygons)");
 	if( x>=0 && x<=width && y>=0 && y<=height ) {
 	  g.DrawLine(pen, x, y, x, y);
 	}
+	pen.Dispose();
       }
     }
   }
@@ -415,6 +417,7 @@ layerHash.Add("vgpoly.e00", "Vegetation (polygons)");
 	  firstTime = false;
 	}
       }
+      pen.Dispose();
     }
   }
 
@@ -603,7 +606,9 @@ layerHash.Add("vgpoly.e00", "Vegetation (polygons)");
         // The offset moves the text up by an amount that depends on justification. 0 (BottomLeft)
         // lifts it by 1.75*fontSize, 4 by 0.75*fontSize and 7 by 0.
         int offset = (int)((7.0-textJustification)/4.0*fontSize);
-        g.DrawString(text, new Font("Verdana", fontSize), semiBlackBrush, x, y-offset, new StringFormat(0) );
+        using( Font labelFont = new Font("Verdana", fontSize) )
+        using( StringFormat format = new StringFormat(0) )
+          g.DrawString(text, labelFont, semiBlackBrush, x, y-offset, format );
       }
       
       bool firstTime = true;
@@ -619,6 +624,7 @@ layerHash.Add("vgpoly.e00", "Vegetation (polygons)");
       firstTime = true;
       lastInside = false;
 
+      pen.Dispose();
       pen = new Pen(Color.White);
       foreach( Location coordinate in arrowVertices ) {
         int x2 = (int)((coordinate.x-mapX)*zoom+halfWidth);
@@ -637,6 +643,8 @@ layerHash.Add("vgpoly.e00", "Vegetation (polygons)");
         oldY = y2;
         firstTime = false;
       }
+      pen.Dispose();
+      semiBlackBrush.Dispose();
     }
   }
 

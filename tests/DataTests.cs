@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Com.Galtetia;
@@ -16,6 +17,15 @@ public class DataTests
 		return n;
 	}
 
+	// runs a step under a locale whose decimal separator is a comma, for its threads too
+	public static void InGerman(Action step)
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture, threads = CultureInfo.DefaultThreadCurrentCulture;
+		CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+		try { step(); }
+		finally { CultureInfo.CurrentCulture = culture; CultureInfo.DefaultThreadCurrentCulture = threads; }
+	}
+
 	[Fact]
 	public void VectorMapDrawsItsLayersUntilTheyAreHidden()
 	{
@@ -23,17 +33,20 @@ public class DataTests
 		LayerInfo info = new LayerInfo();
 		LocationIndex index = new LocationIndex();
 		Map map = new Map("../data/vector/", "uk", info, index);
-		map.Visible = true;
+		InGerman(() => map.Visible = true);
 		// as the window's UpdateLayerMenu offers the layers of the visible maps
 		foreach (Layer layer in map.LayerList) info.availableLayers.Add(layer.Name);
 		Color coast = (Color)info.colorHash["ponet.e00"];
 		Color towns = (Color)info.colorHash["pppoint.e00"];
-		Func<Bitmap> paint = () =>
+		Func<double, double, Bitmap> paintAt = (x, y) =>
 		{
 			Bitmap bitmap = new Bitmap(200, 200);
-			using (Graphics g = Graphics.FromImage(bitmap)) map.Paint(this, g, 200, 200, -3, 54.5, 20, true);
+			using (Graphics g = Graphics.FromImage(bitmap)) map.Paint(this, g, 200, 200, x, y, 20, true);
 			return bitmap;
 		};
+		Func<Bitmap> paint = () => paintAt(-3, 54.5);
+		// the row that ends the label points is no town at 0,0
+		Assert.Equal(0, Count(paintAt(0, 0), towns));
 
 		Bitmap all = paint();
 		Assert.True(Count(all, coast) > 0);
@@ -75,6 +88,12 @@ public class DataTests
 		Assert.Equal(11, index.Location("Beta", 0).y);
 		Assert.Equal(-9999, index.Location("Gamma", 0).y);
 		Assert.Contains("Bad overlay latitude on line :4", log.ToString());
+
+		// empty fields at the start of a row and in a run keep the later columns in place
+		File.WriteAllText(csv, "Note,Site-Id,Remark,Other,Site-Lat,Site-Lon\n,Delta,,,12.5,22.25\n");
+		InGerman(() => new Overlay(csv, index).Visible = true);
+		Assert.Equal(22.25, index.Location("Delta", 0).x);
+		Assert.Equal(12.5, index.Location("Delta", 0).y);
 	}
 
 	[Fact]
@@ -91,6 +110,23 @@ public class DataTests
 		Assert.Equal(255, bitmap.GetPixel(38, 43).A);
 		Assert.Equal(255, bitmap.GetPixel(162, 157).A);
 		Assert.Equal(0, bitmap.GetPixel(168, 163).A);
+
+		// corners with decimals, under a comma locale; a picture that does not load draws nothing
+		string picture = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
+		File.Copy("../data/image/uk.jpg", picture);
+		File.WriteAllText(Path.ChangeExtension(picture, "txt"), "lat1=55.5\nlon1=-5.5\nlat2=54.5\nlon2=-3.5\n");
+		InGerman(() => image = new BgImage(picture));
+		bitmap = new Bitmap(200, 200);
+		using (Graphics g = Graphics.FromImage(bitmap))
+		{
+			image.Paint(this, g, 200, 200, -4.5, 55, 10);
+			new BgImage(picture + ".missing.jpg").Paint(this, g, 200, 200, -4.5, 55, 10);
+		}
+		// lon -5.5..-3.5 and lat 55.5..54.5 fall on x 90..110 and y 95..105
+		Assert.Equal(0, bitmap.GetPixel(87, 100).A);
+		Assert.Equal(255, bitmap.GetPixel(92, 97).A);
+		Assert.Equal(255, bitmap.GetPixel(108, 103).A);
+		Assert.Equal(0, bitmap.GetPixel(113, 100).A);
 	}
 
 	[Fact]
