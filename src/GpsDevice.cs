@@ -6,6 +6,7 @@ namespace Com.Galtetia
     using System.Drawing.Drawing2D;
     using System.IO;
     using System.Drawing.Imaging;
+    using System.Globalization;
     using System.Net.Sockets;
     using System.Runtime.InteropServices;
     using System.Text;
@@ -252,11 +253,11 @@ namespace Com.Galtetia
 
 								log.Debug( lastString );
 
-								// 4807.038,N gives 48 + 7.038/60 = 48.1173. A parse failure goes
-								// to the outer catch, and lines left in bufferString are handled
-								// after the next read.
-								Location newLocation = new Location( double.Parse( "" + x1 ) + double.Parse( "" + x2 )/60,
-								                                     double.Parse( "" + y1 ) + double.Parse( "" + y2 )/60 );
+								// 4807.038,N gives 48 + 7.038/60 = 48.1173, read with a dot whatever
+								// the locale. A parse failure goes to the outer catch, and lines left
+								// in bufferString are handled after the next read.
+								Location newLocation = new Location( double.Parse( "" + x1, CultureInfo.InvariantCulture ) + double.Parse( "" + x2, CultureInfo.InvariantCulture )/60,
+								                                     double.Parse( "" + y1, CultureInfo.InvariantCulture ) + double.Parse( "" + y2, CultureInfo.InvariantCulture )/60 );
 
 								if( "" + nors == "S" ) {
 									newLocation.y *= -1;
@@ -352,6 +353,7 @@ namespace Com.Galtetia
 			if ( thread != null ) {
 				log.Notice( "GPS: Aborting thread" );
 				thread.Abort();
+				thread.Join();
 				log.Notice( "GPS: Thread aborted" );
 			}
 

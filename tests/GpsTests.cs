@@ -36,6 +36,12 @@ public class GpsTests
 	[Fact]
 	public void GpggaSentenceFromThePortSetsTheLocation()
 	{
+		// under a locale whose decimal separator is a comma, for the reader thread too
+		DataTests.InGerman(ReadSentences);
+	}
+
+	void ReadSentences()
+	{
 		string port = "gps-test-" + Guid.NewGuid().ToString("N");
 		string fifo = Fifo(port);
 		GpsDevice gps = new GpsDevice(port);
