@@ -87,24 +87,39 @@ namespace Com.Galtetia {
 	    Graphics g = e.Graphics;
 	    g.SmoothingMode = SmoothingMode.AntiAlias;
 
-	    g.DrawImage( image, new Rectangle( 0, 0, width, height ) );
+	    // A picture that failed to load leaves the band and the status on a blank window.
+	    if( image != null ) g.DrawImage( image, new Rectangle( 0, 0, width, height ) );
 
 	    Font f = new Font( "Verdana", 10 );
 	    StringFormat stringFormat = new StringFormat();
 	    stringFormat.Alignment = StringAlignment.Center;
 
 	    // Half-transparent grey band (alpha 0xC0) so the text reads over any picture.
-	    g.FillRectangle( new SolidBrush( Color.FromArgb( 0xC0, 0x80, 0x80, 0x80 ) ), 10, height-31, width-20, 20 );
+	    using( SolidBrush band = new SolidBrush( Color.FromArgb( 0xC0, 0x80, 0x80, 0x80 ) ) )
+	      g.FillRectangle( band, 10, height-31, width-20, 20 );
 
 	    Brush brush = new SolidBrush(Color.Black);
 	    // Black is drawn one pixel right and down of the white text that follows, giving it a
 	    // shadow.
 	    g.DrawString( status, f, brush, new RectangleF(10, height -30, width-20, 20), stringFormat);
 
+	    brush.Dispose();
 	    brush = new SolidBrush(Color.White);
 	    g.DrawString( status, f, brush, new RectangleF(11, height -31, width-21, 20), stringFormat);
+	    brush.Dispose();
+	    f.Dispose();
+	    stringFormat.Dispose();
 
 	    g.Dispose();
 	}      
+
+	  // The picture and the icon are let go with the window.
+	  protected override void Dispose( bool disposing ) {
+	    base.Dispose( disposing );
+	    if( disposing ) {
+	      if( image != null ) image.Dispose();
+	      icon.Dispose();
+	    }
+	  }
     }
 }

@@ -18,7 +18,7 @@ public class DataTests
 	}
 
 	// runs a step under a locale whose decimal separator is a comma, for its threads too
-	public static void InGerman(Action step)
+	internal static void InGerman(Action step)
 	{
 		CultureInfo culture = CultureInfo.CurrentCulture, threads = CultureInfo.DefaultThreadCurrentCulture;
 		CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");

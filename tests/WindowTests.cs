@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Com.Galtetia;
 using Exemplar;
 using Xunit;
 
@@ -62,7 +63,8 @@ public class WindowTests
 		StartInBin();
 		string fem = WriteFem("camera-this\r\n{\r\n  zoom:204800;\r\n  location:2.5,48.5;\r\n  grid:True;\r\n  crosshairs:False;\r\n}\r\n");
 
-		new MapApplication(fem).Dispose();
+		// the location keeps its dots under a locale whose decimal separator is a comma
+		DataTests.InGerman(() => new MapApplication(fem).Dispose());
 
 		Assert.Equal("102400", Setting(fem, "zoom"));
 		Assert.Equal("2.5,48.5", Setting(fem, "location"));
@@ -88,12 +90,44 @@ public class WindowTests
 		Assert.Equal(200, zoom(), 6);
 		window.Wheel(-120);
 		Assert.Equal(100, zoom(), 6);
-		// a click 100 pixels right of the centre moves it one degree east at zoom 100
-		window.Press(window.Size.Width / 2 + 100, 10);
+		// a click 100 pixels right of the centre of the drawing area moves it one degree east at zoom 100
+		window.Press(window.ClientSize.Width / 2 + 100, 10);
 		window.Dispose();
 
 		Assert.Equal("True", Setting(fem, "grid"));
 		Assert.StartsWith("11,", Setting(fem, "location"));
+	}
+
+	[Fact]
+	public void GpsMenuOffersOnlyTheDeviceInUse()
+	{
+		StartInBin();
+		Window window = new Window(WriteFem(""));
+		try
+		{
+			for (int i = 0; i < 3; i++) window.ClickMenu("&Options", "&Enable GPS (experimental - see help)");
+			Menu gps = window.Menu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&GPS");
+			Assert.Equal(1, gps.MenuItems.Cast<MenuItem>().Count(m => m.Text == "&Configure GPS Device"));
+		}
+		finally { window.Dispose(); }
+	}
+
+	class SplashScreen : Splash
+	{
+		public SplashScreen(string picture) : base("Test", picture, 300, 200) { }
+		public void PaintOn(Graphics g) { OnPaint(new PaintEventArgs(g, new Rectangle(0, 0, 300, 200))); }
+	}
+
+	[Fact]
+	public void SplashWithoutItsPictureStillShowsTheStatus()
+	{
+		StartInBin();
+		Bitmap bitmap = new Bitmap(300, 200);
+		using (SplashScreen splash = new SplashScreen("../images/missing.png"))
+		using (Graphics g = Graphics.FromImage(bitmap))
+			splash.PaintOn(g);
+		// the grey band behind the status line
+		Assert.Equal(0xC0, bitmap.GetPixel(15, 175).A);
 	}
 
 	[Fact]

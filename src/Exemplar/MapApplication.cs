@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
@@ -59,7 +60,7 @@ namespace Exemplar
 		// GPS Monitoring thread
 		private Thread gpsThread;
 
-		private bool painting = false;
+		private volatile bool painting = false;
 
 		private int lastHeight = -1;
 		private int lastWidth = -1;
@@ -205,8 +206,10 @@ namespace Exemplar
 
 		private void DisableGps()
 		{
-			// Close the menu
+			// Close the menu, and take out the items of the device that goes, as EnableGps adds
+			// those of the next one
 			gpsMenu.Enabled = false;
+			gpsMenu.MenuItems.Clear();
 			
 			// Stop our gps device
 			log.Notice("MainApplication: Disabling GPS Device...");
@@ -248,10 +251,11 @@ namespace Exemplar
 				lastState = gpsDevice.IsStale();
 				
 
-				// While a paint is running, the redraw stays pending for the next one-second tick.
-				if (redraw && !painting) 
+				// While a paint is running, or before the window exists, the redraw stays pending
+				// for the next one-second tick. The window's own thread makes it.
+				if (redraw && !painting && IsHandleCreated) 
 				{
-					UpdateView();					
+					BeginInvoke(new MethodInvoker(UpdateView));
 					redraw = false;
 				}
 				
@@ -664,6 +668,8 @@ namespace Exemplar
 		{
 			statePanel.Text = "Saving As...";
 			
+			string oldDir = Directory.GetCurrentDirectory();
+			
 			fd = new SaveFileDialog(); 
 			fd.DefaultExt = "*.fem"; 
 			fd.Filter = "Galtetia Exemplar Map Config (*.fem)|*.fem";  
@@ -672,6 +678,8 @@ namespace Exemplar
 			if (fd.ShowDialog() == DialogResult.OK)
 			{
 				log.Notice("Saving config to [" + fd.FileName +"]");
+				// As in Open, the relative data and config paths need the old directory back.
+				Directory.SetCurrentDirectory(oldDir);
 				WriteConfig(fd.FileName);
 				lastFilename = fd.FileName;
 			}
@@ -887,7 +895,8 @@ namespace Exemplar
 			txt += "camera-this\r\n";
 			txt += "{\r\n";
 			txt += "  zoom:"+camera.Zoom+";\r\n";
-			txt += "  location:"+camera.Location.x+","+camera.Location.y+";\r\n";
+			// The location is written with a dot whatever the locale, as a comma separates x and y.
+			txt += "  location:"+camera.Location.x.ToString(CultureInfo.InvariantCulture)+","+camera.Location.y.ToString(CultureInfo.InvariantCulture)+";\r\n";
 
 			foreach (string key in controls.Keys)
 			{
@@ -928,10 +937,10 @@ namespace Exemplar
 		{
 			log.Debug("Loading Config");
 	
+			// A value that throws below still closes the file on its way out.
 			if (File.Exists(filename))
+			using (StreamReader sr = File.OpenText(filename))
 			{
-				StreamReader sr = File.OpenText(filename);
-				
 				log.Debug("File opened successfully.  Reading...");
 				splash.Status = "File opened successfully.  Reading...";
 
@@ -1048,11 +1057,11 @@ namespace Exemplar
 							{
 								try
 								{
-									// Location is written as "x,y". The value is split at the
-									// first comma, and both parts are rounded to 10 decimal
-									// places.
-									double x = double.Parse(b.Substring(0, b.IndexOf(",")));
-									double y = double.Parse(b.Substring(b.IndexOf(",")+1));
+									// Location is written as "x,y", with a dot in each number. The
+									// value is split at the first comma, and both parts are rounded
+									// to 10 decimal places.
+									double x = double.Parse(b.Substring(0, b.IndexOf(",")), CultureInfo.InvariantCulture);
+									double y = double.Parse(b.Substring(b.IndexOf(",")+1), CultureInfo.InvariantCulture);
 									camera.Location = new Location(Math.Round(x, 10),Math.Round(y, 10));
 									UpdateView();
 								}
@@ -1257,25 +1266,29 @@ namespace Exemplar
 		}
 		
 		/// <summary>
-		/// Each call starts a new 500 ms timer and drops the reference to the previous one. Several
-		/// wheel ticks can therefore each schedule a FullRender.
+		/// Each call starts a new 500 ms timer and disposes the previous one, so only the last of
+		/// several wheel ticks schedules a FullRender. Its ticks run on the window's thread.
 		/// </summary>
 		private void FastRender()
 		{
 			fullRender = false;
+			if (fullRenderTimer!=null) fullRenderTimer.Dispose();
 			fullRenderTimer = new System.Timers.Timer();
+			fullRenderTimer.SynchronizingObject = this;
 			fullRenderTimer.Elapsed += new System.Timers.ElapsedEventHandler(FullRender);
 			fullRenderTimer.Interval = 500;
 			fullRenderTimer.Enabled = true;
 		}
 
 		/// <summary>
-		/// This runs on a timer thread. If a paint is in progress it does nothing, so the timer
-		/// stays enabled and tries again on the next 500 ms tick.
+		/// The timer hands this to the window's thread once the window exists. A tick that was on
+		/// its way when its timer was replaced or disposed does nothing. If a paint is in progress
+		/// it does nothing either, so the timer stays enabled and tries again on the next 500 ms
+		/// tick.
 		/// </summary>
 		private void FullRender(Object source, System.Timers.ElapsedEventArgs e)
 		{
-			if (!painting)
+			if (!painting && source==fullRenderTimer)
 			{
 				fullRender = true;
 				// Disposing and clearing the timer stops further ticks once a full render has been
@@ -1318,6 +1331,7 @@ namespace Exemplar
 			// Check if view has changed
 			if (changedView)
 			{
+				backBuffer.Dispose();
 				backBuffer = new Bitmap(ClientSize.Width,ClientSize.Height);
 				g = Graphics.FromImage(backBuffer);
 				g.Clear(BackColor);
@@ -1372,12 +1386,15 @@ namespace Exemplar
 							pj = ((int)(height/2) + (int)((j-camera.Location.y)*camera.Zoom));
 							g.DrawLine(gridPen, 0,height-pj, width, height-pj);
 						}
+						gridPen.Dispose();
 					}
 				
 					// Save to image for faster rendering next time
+					if (lastFullRenderBitmap!=null) lastFullRenderBitmap.Dispose();
 					lastFullRenderBitmap = new Bitmap(ClientSize.Width,ClientSize.Height);
 					Graphics h = Graphics.FromImage(lastFullRenderBitmap);
 					h.DrawImageUnscaled(backBuffer, 0, 0);
+					h.Dispose();
 					lastFullRenderCamera = new Camera(camera.Location, camera.Zoom);
 				}
 				else
@@ -1415,6 +1432,7 @@ namespace Exemplar
 					int t = 5; 
 					g.DrawLine(crosshairPen, width/2-t, (int)(height/2), width/2+t, (int)(height/2));
 					g.DrawLine(crosshairPen, width/2, (int)(height/2)-t, width/2, (int)(height/2)+t);
+					crosshairPen.Dispose();
 				}
 				
 				
@@ -1425,6 +1443,7 @@ namespace Exemplar
 					SolidBrush whiteBrush = new SolidBrush(Color.FromArgb(200,128,128,128));
 					g.FillRectangle(whiteBrush, width-155, (int)(5+toolBar.Height*1.5), 140, 100);
 					
+					whiteBrush.Dispose();
 					whiteBrush = new SolidBrush(Color.White);
 					int s = 10;
 					Font f = new Font("Verdana",s);
@@ -1437,6 +1456,8 @@ namespace Exemplar
 						f, 
 						whiteBrush, 
 						new RectangleF(width-150, (int)(10+toolBar.Height*1.5), 140, 100) );
+					whiteBrush.Dispose();
+					f.Dispose();
 				}				
 
 				g.Dispose();
@@ -1447,7 +1468,8 @@ namespace Exemplar
 			e.Graphics.DrawImageUnscaled(backBuffer, 0, (int)(-toolBar.Height/2));
 
 			// The GPS marker is painted straight onto the screen Graphics after the back buffer,
-			// so it is not held in the cached image.
+			// so it is not held in the cached image. It is shifted up by half the toolbar height,
+			// as the back buffer is.
 			if ((bool)((Com.Galtetia.Control)controls["gps"]).Boolean)
 			{
 				// Draw GPS Crosshairs
@@ -1455,6 +1477,7 @@ namespace Exemplar
 				if (gpsDevice!=null && gpsDevice.IsStale()) c = Color.Red;
 				else c = Color.LightGreen;
 
+				e.Graphics.TranslateTransform(0, (int)(-toolBar.Height/2));
 				if (gpsDevice!=null)gpsDevice.LastLocation.Paint(this, e.Graphics, width, height, camera.Location.x, camera.Location.y, camera.Zoom, true, c, 5);
 			}
 
@@ -1486,8 +1509,8 @@ namespace Exemplar
 		private void HandleResize(Object sender, EventArgs e)
 		{
 			System.Windows.Forms.Control c = (System.Windows.Forms.Control)sender;
-			height = c.Size.Height;
-			width = c.Size.Width;
+			height = c.ClientSize.Height;
+			width = c.ClientSize.Width;
 			
 			UpdateView();
 		}
