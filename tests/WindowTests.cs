@@ -99,15 +99,20 @@ public class WindowTests
 	}
 
 	[Fact]
-	public void GpsMenuOffersOnlyTheDeviceInUse()
+	public void GpsMenuAndMarkerFollowTheDeviceInUse()
 	{
 		StartInBin();
-		Window window = new Window(WriteFem(""));
+		Window window = new Window(WriteFem("camera-this\r\n{\r\n  location:0,0;\r\n}\r\n"));
 		try
 		{
 			for (int i = 0; i < 3; i++) window.ClickMenu("&Options", "&Enable GPS (experimental - see help)");
 			Menu gps = window.Menu.MenuItems.Cast<MenuItem>().First(m => m.Text == "&GPS");
 			Assert.Equal(1, gps.MenuItems.Cast<MenuItem>().Count(m => m.Text == "&Configure GPS Device"));
+
+			// with no fix yet the red marker stands at 0,0, where the map is centred: on the crosshair
+			int toolBar = window.Controls.OfType<ToolBar>().Single().Height;
+			Bitmap shown = window.PaintOver(Color.Magenta);
+			Assert.Equal(Color.Red.ToArgb(), shown.GetPixel(window.ClientSize.Width / 2, window.ClientSize.Height / 2 - toolBar / 2).ToArgb());
 		}
 		finally { window.Dispose(); }
 	}
